@@ -1,0 +1,4 @@
+namespace Chaos.LauncherDaemon.Process
+{
+    internal enum ExitKind { GameExited, Crashed, NotFound }
+}
