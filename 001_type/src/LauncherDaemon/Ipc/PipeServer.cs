@@ -35,7 +35,7 @@ namespace Chaos.LauncherDaemon.Ipc
                 NamedPipeServerStream server = null;
                 try
                 {
-                    var security = BuildSecurity();
+                    var security = Environment.OSVersion.Platform == PlatformID.Win32NT ? BuildSecurity() : null;
                     server = new NamedPipeServerStream(
                         _pipeName,
                         PipeDirection.InOut,
@@ -58,7 +58,8 @@ namespace Chaos.LauncherDaemon.Ipc
 
                 try
                 {
-                    await server.WaitForConnectionAsync(ct).ConfigureAwait(false);
+                    using (ct.Register(() => server.Dispose()))
+                        await server.WaitForConnectionAsync(ct).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException)
                 {
