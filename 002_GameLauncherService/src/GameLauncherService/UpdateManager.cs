@@ -172,7 +172,7 @@ namespace Chaos.GameLauncherService
             {
                 var state = UtilityService.getVideoDriverState();
 
-                return state != VideoDriverState.Normal ? "1" : "0";
+                return state != VideoDriverState.OK ? "1" : "0";
             });
         }
 

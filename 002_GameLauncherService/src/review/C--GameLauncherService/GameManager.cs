@@ -282,7 +282,7 @@ namespace Chaos.GameLauncherService
                 {
                     if (!start_arg.Contains("-area"))
                     {
-                        start_arg = start_arg + @"-area " + language;
+                        start_arg = (start_arg + @" -area " + language).TrimStart();
                     }
                 }
             }
