@@ -162,7 +162,7 @@ namespace Chaos.GameLauncherService
                 m_log_service.sendCheckPoint_LauncherSDK(m_log_service.m_download_sdk_type, 1000);
 
                 // 本地 MD5 等于补丁的 from_md5 时只下补丁，否则下整个文件
-                var downloads = new List<Tuple<DownloadFilePartInfo, string>>();
+                var downloads = new List<Tuple<DownloadFilePartInfo, PatchInfo>>();
                 var xdelta_targets = new List<PatchInfo>();
                 foreach (var patch_info in patch_infos)
                 {
@@ -172,12 +172,12 @@ namespace Chaos.GameLauncherService
                     PatchInfo xdelta_info;
                     if (xdelta_infos.TryGetValue(patch_info.m_path, out xdelta_info) && xdelta_info.m_md5 == local_md5)
                     {
-                        downloads.Add(newDownload(versionUrl(update_info.m_version, "patch/" + xdelta_info.m_path), xdelta_info, null));
+                        downloads.Add(newDownload(versionUrl(update_info.m_version, "patch/" + xdelta_info.m_path), xdelta_info, false));
                         xdelta_targets.Add(patch_info);
                     }
                     else
                     {
-                        downloads.Add(newDownload(versionUrl(update_info.m_version, "files/" + patch_info.m_path), patch_info, patch_info.m_md5));
+                        downloads.Add(newDownload(versionUrl(update_info.m_version, "files/" + patch_info.m_path), patch_info, true));
                     }
                 }
                 if (!fetchFiles(downloads, xdelta_targets))
@@ -185,8 +185,6 @@ namespace Chaos.GameLauncherService
 
                 File.WriteAllText(Path.Combine(m_game_path, "version.txt"), update_info.m_version);
                 m_version = update_info.m_version;
-                foreach (var patch_info in patch_infos)
-                    getFileMD5(patch_info.m_path, false);
                 dumpFileCache();
                 raiseUpdateState("1004", "Updated to version " + m_version, "");
                 raiseUpdateState("3001", "Version " + m_version + " is ready to start", "");
@@ -209,7 +207,7 @@ namespace Chaos.GameLauncherService
             try
             {
                 var downloads = getChangedFiles(fetchHotpatchList(m_version), false)
-                    .Select(patch_info => newDownload(versionUrl(m_version, "hotpatch/files/" + patch_info.m_path), patch_info, patch_info.m_md5))
+                    .Select(patch_info => newDownload(versionUrl(m_version, "hotpatch/files/" + patch_info.m_path), patch_info, true))
                     .ToList();
                 if (!fetchFiles(downloads, new List<PatchInfo>()))
                     return;
@@ -401,19 +399,26 @@ namespace Chaos.GameLauncherService
             if (!File.Exists(local_path))
                 return "";
             var file_info = new FileInfo(local_path);
+            FileMD5Info md5_info;
             lock (m_file_md5_cache)
             {
-                FileMD5Info md5_info;
                 if (!force && m_file_md5_cache.TryGetValue(path, out md5_info) && md5_info.m_size == file_info.Length && md5_info.m_modify_time == file_info.LastWriteTimeUtc)
                     return md5_info.m_md5;
-                md5_info = new FileMD5Info { m_md5 = MD5Code.GetMD5HashFromFile(local_path), m_size = file_info.Length, m_modify_time = file_info.LastWriteTimeUtc };
-                m_file_md5_cache[path] = md5_info;
-                return md5_info.m_md5;
             }
+            return cacheFileMD5(path, MD5Code.GetMD5HashFromFile(local_path));
         }
 
-        /// <summary>补丁下到 &lt;file&gt;.xdelta，整个文件下到原处；md5 为 null 时不校验。</summary>
-        private Tuple<DownloadFilePartInfo, string> newDownload(string server_path, PatchInfo patch_info, string md5)
+        /// <summary>把刚算出或刚校验过的 MD5 连同文件当前的大小与修改时间记入缓存。</summary>
+        private string cacheFileMD5(string path, string md5)
+        {
+            var file_info = new FileInfo(getLocalPath(path));
+            lock (m_file_md5_cache)
+                m_file_md5_cache[path] = new FileMD5Info { m_md5 = md5, m_size = file_info.Length, m_modify_time = file_info.LastWriteTimeUtc };
+            return md5;
+        }
+
+        /// <summary>补丁下到 &lt;file&gt;.xdelta，整个文件下到原处；is_verified 时按 patch_info 校验 MD5 并记入缓存。</summary>
+        private Tuple<DownloadFilePartInfo, PatchInfo> newDownload(string server_path, PatchInfo patch_info, bool is_verified)
         {
             var part_info = new DownloadFilePartInfo
             {
@@ -423,11 +428,11 @@ namespace Chaos.GameLauncherService
                 m_size = patch_info.m_size,
                 m_begin_position = 0,
             };
-            return Tuple.Create(part_info, md5);
+            return Tuple.Create(part_info, is_verified ? patch_info : null);
         }
 
         /// <summary>下载并打补丁；取消时 1005，出错时已报错，都返回 false。</summary>
-        private bool fetchFiles(List<Tuple<DownloadFilePartInfo, string>> downloads, List<PatchInfo> xdelta_targets)
+        private bool fetchFiles(List<Tuple<DownloadFilePartInfo, PatchInfo>> downloads, List<PatchInfo> xdelta_targets)
         {
             m_download_file_info = new DownloadFileInfo { m_size = downloads.Sum(download => download.Item1.m_size) };
             m_download_file_info.m_patch_paths.AddRange(xdelta_targets.Select(patch_info => patch_info.m_path));
@@ -459,7 +464,7 @@ namespace Chaos.GameLauncherService
             return is_done;
         }
 
-        private bool downloadFile(DownloadFilePartInfo part_info, string md5)
+        private bool downloadFile(DownloadFilePartInfo part_info, PatchInfo verify_info)
         {
             m_log_service.outputLog("download " + part_info.m_server_path);
             Directory.CreateDirectory(Path.GetDirectoryName(part_info.m_local_path));
@@ -494,7 +499,7 @@ namespace Chaos.GameLauncherService
                 return false;
             }
             m_log_service.trySendCheckPoint_UpdateGameInfoByPart(start_time, DateTime.Now, part_info.m_server_path);
-            if (md5 != null && MD5Code.GetMD5HashFromFile(part_info.m_local_path) != md5)
+            if (verify_info != null && MD5Code.GetMD5HashFromFile(part_info.m_local_path) != verify_info.m_md5)
             {
                 File.Delete(part_info.m_local_path);
                 raiseUpdateState("2003", "MD5 mismatch: " + part_info.m_server_path, "cdn_resource_error");
@@ -502,6 +507,8 @@ namespace Chaos.GameLauncherService
             }
             File.Delete(part_info.m_target_file_local_path);
             File.Move(part_info.m_local_path, part_info.m_target_file_local_path);
+            if (verify_info != null)
+                cacheFileMD5(verify_info.m_path, verify_info.m_md5);
             return true;
         }
 
@@ -534,6 +541,7 @@ namespace Chaos.GameLauncherService
                     }
                     File.Delete(local_path);
                     File.Move(new_path, local_path);
+                    cacheFileMD5(patch_info.m_path, patch_info.m_md5);
                     m_patch_deal_size += patch_info.m_size;
                 }
                 return true;
