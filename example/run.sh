@@ -8,6 +8,7 @@ root=$(cd .. && pwd)
 dll=$root/002_GameLauncherService/bin/Release/net48/GameLauncherService.dll
 [ -f "$dll" ] || dotnet build -c Release "$root/002_GameLauncherService/GameLauncherService.csproj"
 gcc -shared -fPIC -o "$root/stubs/kernel32/libkernel32.so" "$root/stubs/kernel32/kernel32.c"
+gcc -shared -fPIC -o "$root/stubs/ngp/libChaosNGPModule.so" "$root/stubs/ngp/ChaosNGPModule.c"
 if [ ! -f node_modules/edge-js/build/Release/MonoEmbedding.exe ]; then
   npm_config_nodedir=/usr npm install
   # edge-js's own install stops at its CoreCLR bootstrap; build its Mono embedding by hand
@@ -44,6 +45,6 @@ trap 'kill $server; rm -rf "$work"' EXIT
 sleep 1
 
 LD_PRELOAD="libmono-2.0.so libmonosgen-2.0.so libstdc++.so.6 $root/stubs/kernel32/libkernel32.so" \
-MONO_REGISTRY_PATH="$root/stubs/registry" \
+MONO_REGISTRY_PATH="$root/stubs/registry" LD_LIBRARY_PATH="$root/stubs/ngp" \
   node launcher.js "$game" game.sh "$dll"
 echo "the game stand-in got: $(cat "$game/game_args.txt")"

@@ -109,6 +109,9 @@ namespace Chaos.GameLauncherService
             m_log_service.startDump();
             m_log_service.outputLog("load " + gamePath + ", version " + m_version + ", cdn " + m_random_cdn_path);
             m_log_service.sendCheckPoint_cb_obt_LauncherLog(ProgramExecStage.Start.ToString());
+            NGPService.onUpdaterStart();
+            if (m_version != "")
+                setNGPVersion("");
         }
 
         /// <summary>"1" 需要更新，"2" 只需热更，"0" 已是最新。</summary>
@@ -185,6 +188,7 @@ namespace Chaos.GameLauncherService
 
                 File.WriteAllText(Path.Combine(m_game_path, "version.txt"), update_info.m_version);
                 m_version = update_info.m_version;
+                setNGPVersion(update_info.m_info);
                 dumpFileCache();
                 raiseUpdateState("1004", "Updated to version " + m_version, "");
                 raiseUpdateState("3001", "Version " + m_version + " is ready to start", "");
@@ -308,7 +312,17 @@ namespace Chaos.GameLauncherService
         private void raiseUpdateState(string key, string message, string code)
         {
             m_log_service.outputLog(key + " " + message);
+            if (key.StartsWith("2"))
+                NGPService.onUpdaterReportError(message);
+            else
+                NGPService.onUpdaterReportMessage(message);
             m_update_state_event?.Invoke(key, message, code);
+        }
+
+        private void setNGPVersion(string info)
+        {
+            var version = new Version(m_version);
+            NGPService.onUpdaterSetVersion(version.Major, version.Minor, version.Build, info);
         }
 
         private bool isCancelled()
@@ -507,6 +521,7 @@ namespace Chaos.GameLauncherService
             }
             File.Delete(part_info.m_target_file_local_path);
             File.Move(part_info.m_local_path, part_info.m_target_file_local_path);
+            NGPService.onUpdaterReportProgress(m_download_file_info.m_size > 0 ? (int)(m_download_file_info.m_downloaded_size * 100 / m_download_file_info.m_size) : 100, part_info.m_target_file_local_path);
             if (verify_info != null)
                 cacheFileMD5(verify_info.m_path, verify_info.m_md5);
             return true;
