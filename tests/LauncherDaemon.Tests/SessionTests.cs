@@ -141,6 +141,30 @@ namespace Chaos.LauncherDaemon.Tests
             }
         }
 
+        [Fact]
+        public void EventsEmittedWhilePendingRequestsAreSentFollowThem()
+        {
+            using (var d = new RunningDaemon())
+            using (var g = d.Game("g1", Self, out _))
+            {
+                var pad = new string('x', 60000);   // eight of these fill the pipe: delivery waits for the launcher to read
+                for (var i = 0; i < 8; i++)
+                {
+                    Send(g, new { type = "command", name = "request_switch_game", payload = new { name = "g2", sub_name = "os", pad } });
+                    Recv(g);
+                }
+                using (var l = d.Connect())
+                {
+                    Send(l, new { type = "subscribe", sub_name = "os", game_list = new[] { "g2" } });
+                    Assert.Equal("snapshot", (string)Recv(l)["type"]);
+                    Send(g, new { type = "custom", name = "during" });
+                    Recv(g);
+                    for (var i = 0; i < 8; i++) Assert.True((bool)Recv(l)["pending"]);
+                    Assert.Equal("during", (string)Recv(l)["body"]["name"]);
+                }
+            }
+        }
+
         [Theory]
         [InlineData(false, "crashed")]
         [InlineData(true, "game_exited")]

@@ -20,7 +20,8 @@ namespace Chaos.LauncherDaemon.Launcher
     ///   1. Daemon sends snapshot of currently active sessions.
     ///   2. Daemon replays events from index between cursor and now.
     ///   3. Daemon delivers pending switch requests.
-    ///   4. Daemon subscribes to SessionRegistry for new events going forward.
+    ///   4. Daemon forwards new events from the SessionRegistry, in order (subscribed before
+    ///      step 1 and held until step 3 is sent; those already covered by steps 1-2 are dropped).
     /// </summary>
     internal sealed class LauncherSubscription : IDisposable
     {
@@ -31,6 +32,10 @@ namespace Chaos.LauncherDaemon.Launcher
         private bool _attached;
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
         private bool _disposed;
+        private readonly object _sendLock = new object();
+        private readonly TaskCompletionSource<bool> _live = new TaskCompletionSource<bool>();
+        private Task _sendChain;
+        private long _liveFrom;
 
         public LauncherSubscription(NamedPipeServerStream pipe, SemaphoreSlim writeLock, SessionRegistry registry, IndexWriter index)
         {
@@ -38,6 +43,7 @@ namespace Chaos.LauncherDaemon.Launcher
             _writeLock = writeLock;
             _registry = registry;
             _index = index;
+            _sendChain = _live.Task;
         }
 
         public async Task AttachAsync(SubscribeMsg sub, IList<SwitchRequest> pendingSwitches, CancellationToken ct)
@@ -45,52 +51,55 @@ namespace Chaos.LauncherDaemon.Launcher
             if (_attached) return;
             _attached = true;
 
-            long currentOffset = _index.CurrentOffset;
-            long cursor = sub?.Cursor ?? -1;
-
-            // Step 1: send snapshot of active sessions.
-            var sessions = new List<SnapshotSession>();
-            foreach (var s in _registry.ActiveSessions)
-            {
-                sessions.Add(new SnapshotSession
-                {
-                    SessionId = s.SessionId,
-                    Name = s.Name,
-                    SubName = s.SubName,
-                    Pid = s.Pid,
-                    GameVer = s.GameVer,
-                    State = s.CurrentState,
-                    StartedAt = s.StartedAtUtc.ToString("o"),
-                    LastSeq = s.LastSeq
-                });
-            }
-            var snap = new SnapshotMsg
-            {
-                Type = "snapshot",
-                Cursor = currentOffset,
-                ActiveSessions = sessions.ToArray()
-            };
-            await SendAsync(JsonUtil.Serialize(snap), ct).ConfigureAwait(false);
-
-            // Step 2: replay events between cursor and currentOffset.
-            if (cursor >= 0 && cursor < currentOffset)
-            {
-                await ReplayAsync(cursor, currentOffset, ct).ConfigureAwait(false);
-            }
-
-            // Step 3: switch_launcher pending delivery.
-            if (pendingSwitches != null && pendingSwitches.Count > 0)
-            {
-                await DeliverPendingAsync(pendingSwitches, currentOffset, ct).ConfigureAwait(false);
-            }
-
-            // Step 4: subscribe to registry for live events.
+            // Step 4: subscribe to registry for live events, before steps 1-3 so that nothing emitted
+            // meanwhile is missed; live sends wait until step 3 is done (see SafeSend).
             _registry.EventEmitted += OnEvent;
             _registry.SessionOpened += OnSessionOpened;
             _registry.SessionClosed += OnSessionClosed;
 
             try
             {
+                long currentOffset = _index.CurrentOffset;
+                long cursor = sub?.Cursor ?? -1;
+
+                // Step 1: send snapshot of active sessions.
+                var sessions = new List<SnapshotSession>();
+                foreach (var s in _registry.ActiveSessions)
+                {
+                    sessions.Add(new SnapshotSession
+                    {
+                        SessionId = s.SessionId,
+                        Name = s.Name,
+                        SubName = s.SubName,
+                        Pid = s.Pid,
+                        GameVer = s.GameVer,
+                        State = s.CurrentState,
+                        StartedAt = s.StartedAtUtc.ToString("o"),
+                        LastSeq = s.LastSeq
+                    });
+                }
+                var snap = new SnapshotMsg
+                {
+                    Type = "snapshot",
+                    Cursor = currentOffset,
+                    ActiveSessions = sessions.ToArray()
+                };
+                await SendAsync(JsonUtil.Serialize(snap), ct).ConfigureAwait(false);
+
+                // Step 2: replay events between cursor and currentOffset.
+                if (cursor >= 0 && cursor < currentOffset)
+                {
+                    await ReplayAsync(cursor, currentOffset, ct).ConfigureAwait(false);
+                }
+
+                // Step 3: switch_launcher pending delivery.
+                if (pendingSwitches != null && pendingSwitches.Count > 0)
+                {
+                    await DeliverPendingAsync(pendingSwitches, currentOffset, ct).ConfigureAwait(false);
+                }
+
+                _liveFrom = currentOffset;
+                _live.SetResult(true);
                 await WaitForPeerDisconnectAsync(ct).ConfigureAwait(false);
             }
             finally
@@ -126,7 +135,7 @@ namespace Chaos.LauncherDaemon.Launcher
         private async Task ReplayAsync(long fromOffset, long toOffsetExclusive, CancellationToken ct)
         {
             int count = 0;
-            foreach (var ev in _index.ReadFrom(fromOffset))
+            foreach (var ev in _index.ReadFrom(fromOffset, toOffsetExclusive))
             {
                 if (ct.IsCancellationRequested) break;
                 if ((string)ev["kind"] != "event") continue;
@@ -158,7 +167,7 @@ namespace Chaos.LauncherDaemon.Launcher
                 ["body"] = e.Body,
                 ["cursor"] = e.IndexOffset + 1
             };
-            SafeSend(evt.ToString(Newtonsoft.Json.Formatting.None));
+            SafeSend(evt.ToString(Newtonsoft.Json.Formatting.None), e.IndexOffset);
         }
 
         private void OnSessionOpened(object sender, SessionOpenedArgs e)
@@ -179,7 +188,7 @@ namespace Chaos.LauncherDaemon.Launcher
                 },
                 ["cursor"] = e.IndexOffset + 1
             };
-            SafeSend(evt.ToString(Newtonsoft.Json.Formatting.None));
+            SafeSend(evt.ToString(Newtonsoft.Json.Formatting.None), e.IndexOffset);
         }
 
         private void OnSessionClosed(object sender, SessionClosedArgs e)
@@ -198,7 +207,7 @@ namespace Chaos.LauncherDaemon.Launcher
                 },
                 ["cursor"] = e.IndexOffset + 1
             };
-            SafeSend(evt.ToString(Newtonsoft.Json.Formatting.None));
+            SafeSend(evt.ToString(Newtonsoft.Json.Formatting.None), e.IndexOffset);
         }
 
         private async Task WaitForPeerDisconnectAsync(CancellationToken ct)
@@ -213,14 +222,19 @@ namespace Chaos.LauncherDaemon.Launcher
             }
         }
 
-        private void SafeSend(string json)
+        private void SafeSend(string json, long indexOffset)
         {
-            // Fire-and-forget; ignore failures (peer may be gone).
-            Task.Run(async () =>
+            // Fire-and-forget; ignore failures (peer may be gone). Chained, so events go out in the
+            // order they were emitted, once AttachAsync opened _live.
+            lock (_sendLock)
             {
-                try { await SendAsync(json, _cts.Token).ConfigureAwait(false); }
-                catch (Exception ex) { DaemonLog.Debug("launcher send failed: " + ex.Message); }
-            });
+                _sendChain = _sendChain.ContinueWith(async _ =>
+                {
+                    if (indexOffset >= 0 && indexOffset < _liveFrom) return; // already in the snapshot/replay
+                    try { await SendAsync(json, _cts.Token).ConfigureAwait(false); }
+                    catch (Exception ex) { DaemonLog.Debug("launcher send failed: " + ex.Message); }
+                }, TaskScheduler.Default).Unwrap();
+            }
         }
 
         private async Task SendAsync(string json, CancellationToken ct)

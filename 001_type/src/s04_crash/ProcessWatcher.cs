@@ -43,9 +43,10 @@ namespace Chaos.LauncherDaemon.Process
         public static ProcessWatcher Watch(int pid, Action<WatchResult> onExit)
         {
             if (onExit == null) throw new ArgumentNullException(nameof(onExit));
+            System.Diagnostics.Process p = null;
             try
             {
-                var p = System.Diagnostics.Process.GetProcessById(pid);
+                p = System.Diagnostics.Process.GetProcessById(pid);
                 if (p.HasExited)
                 {
                     var r2 = new WatchResult { Pid = pid, Kind = ExitKind.NotFound, ExitCode = -1, DetectedAtUtc = DateTime.UtcNow };
@@ -55,8 +56,8 @@ namespace Chaos.LauncherDaemon.Process
                 }
                 var w = new ProcessWatcher(p, onExit);
                 w.StillConnected = true;
-                p.EnableRaisingEvents = true;
                 p.Exited += w.OnProcessExited;
+                p.EnableRaisingEvents = true;
                 return w;
             }
             catch (ArgumentException)
@@ -68,6 +69,7 @@ namespace Chaos.LauncherDaemon.Process
             catch (Exception ex)
             {
                 DaemonLog.Warn("ProcessWatcher.Watch failed for pid " + pid + ": " + ex.Message);
+                p?.Dispose();
                 onExit(new WatchResult { Pid = pid, Kind = ExitKind.NotFound, ExitCode = -1, DetectedAtUtc = DateTime.UtcNow });
                 return null;
             }

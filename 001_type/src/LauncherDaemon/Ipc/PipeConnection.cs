@@ -149,7 +149,7 @@ namespace Chaos.LauncherDaemon.Ipc
                     {
                         Type = MessageTypes.Ack,
                         Seq = seq,
-                        Ts = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+                        Ts = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
                         OriginType = type,
                         OriginName = (string)evt["name"],
                         OriginTs = (string)evt["ts"],

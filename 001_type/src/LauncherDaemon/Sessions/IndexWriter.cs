@@ -113,21 +113,24 @@ namespace Chaos.LauncherDaemon.Sessions
             }
         }
 
-        /// <summary>Read lines starting at offset.</summary>
-        public IEnumerable<JObject> ReadFrom(long offset)
+        /// <summary>Read lines starting at offset, up to toOffsetExclusive.</summary>
+        public IEnumerable<JObject> ReadFrom(long offset, long toOffsetExclusive)
         {
             if (!File.Exists(_path)) yield break;
             using (var fs = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var sr = new StreamReader(fs, Encoding.UTF8))
             {
-                if (offset > 0 && offset < fs.Length)
+                long pos = 0;
+                if (offset > 0 && offset <= fs.Length)
                 {
                     fs.Seek(offset, SeekOrigin.Begin);
                     sr.DiscardBufferedData();
+                    pos = offset;
                 }
                 string line;
-                while ((line = sr.ReadLine()) != null)
+                while (pos < toOffsetExclusive && (line = sr.ReadLine()) != null)
                 {
+                    pos += Encoding.UTF8.GetByteCount(line) + 1;
                     if (string.IsNullOrWhiteSpace(line)) continue;
                     JObject obj = null;
                     try { obj = JObject.Parse(line); }

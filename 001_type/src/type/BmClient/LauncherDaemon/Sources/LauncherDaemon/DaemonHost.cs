@@ -97,6 +97,7 @@ namespace Chaos.LauncherDaemon
         {
             // 读 index.ndjson 的最后状态：找出仍"打开"的 session（session_open 出现但无对应 session_close）
             var lastSeenOpen = new Dictionary<string, JObject>();
+            var lastSeq = new Dictionary<string, long>();
             foreach (var obj in _index.ReadAll())
             {
                 string kind = (string)obj["kind"];
@@ -105,6 +106,7 @@ namespace Chaos.LauncherDaemon
 
                 if (kind == "session_open") lastSeenOpen[id] = obj;
                 else if (kind == "session_close") lastSeenOpen.Remove(id);
+                else if (kind == "event" && obj["seq"] != null) lastSeq[id] = (long)obj["seq"];
             }
             if (lastSeenOpen.Count == 0)
             {
@@ -148,7 +150,7 @@ namespace Chaos.LauncherDaemon
                     StartedAtUtc = startedAt,
                     EndedAtUtc  = DateTime.UtcNow,
                     ExitReason  = "crashed",
-                    LastSeq     = 0
+                    LastSeq     = lastSeq.TryGetValue(sessionId, out var seq) ? seq : 0
                 };
 
                 // 尝试把 meta close 追加到 session file，失败只记日志

@@ -95,6 +95,7 @@ namespace Chaos.LauncherDaemon.Launcher
                 };
                 var p = System.Diagnostics.Process.Start(psi);
                 DaemonLog.Info($"spawned launcher for sub_name={info.SubName} exe={info.Exe} pid={(p != null ? p.Id.ToString() : "?")}");
+                p?.Dispose();
                 return true;
             }
             catch (Exception e)

@@ -11,6 +11,7 @@ namespace Chaos.LauncherDaemon.Logging
         private static long _maxBytes = 10 * 1024 * 1024;
         private static int _keep = 3;
         private static string _level = "info"; // debug | info | warn | error
+        private static readonly string[] _levels = { "debug", "info", "warn", "error" };
 
         public static void Init(string path, string level)
         {
@@ -27,6 +28,7 @@ namespace Chaos.LauncherDaemon.Logging
         private static void Write(string level, string msg, Exception ex)
         {
             if (level == "DEBUG" && _level != "debug") return;
+            if (Array.IndexOf(_levels, level.ToLowerInvariant()) < Array.IndexOf(_levels, _level)) return;
             if (_path == null) return;
 
             var sb = new StringBuilder();
