@@ -36,14 +36,18 @@ namespace Chaos.GameLauncherService
                 {
                     string gameName = data.gameName;
 
-                    if (gameManagerDic.ContainsKey(gameName))
+                    lock (gameManagerDic) // one Init at a time, so the manager it adds is the one kept
                     {
-                        GameManager temp;
-                        gameManagerDic.TryRemove(gameName, out temp);
-                    }
+                        if (gameManagerDic.ContainsKey(gameName))
+                        {
+                            GameManager temp;
+                            gameManagerDic.TryRemove(gameName, out temp);
+                            try { temp.CloseLauncher(); } catch { }
+                        }
 
-                    var gameManagerTemp = new GameManager(data);
-                    gameManagerDic.TryAdd(gameName, gameManagerTemp);
+                        var gameManagerTemp = new GameManager(data);
+                        gameManagerDic.TryAdd(gameName, gameManagerTemp);
+                    }
 
 
                     return "1";
@@ -57,9 +61,10 @@ namespace Chaos.GameLauncherService
 
                 return await Task<dynamic>.Run(() =>
                 {
-                    if (gameManagerDic.ContainsKey(data.gameName))
+                    GameManager gameManager;
+                    if (gameManagerDic.TryGetValue((string)data.gameName, out gameManager))
                     {
-                        return gameManagerDic[data.gameName].CheckUpdate(data.force);
+                        return gameManager.CheckUpdate(data.force);
                     }
 
                     return "0";
@@ -73,9 +78,10 @@ namespace Chaos.GameLauncherService
 
                 return await Task<string>.Run(() =>
                 {
-                    if (gameManagerDic.ContainsKey(data.gameName))
+                    GameManager gameManager;
+                    if (gameManagerDic.TryGetValue((string)data.gameName, out gameManager))
                     {
-                        gameManagerDic[data.gameName].Update(data.force);
+                        gameManager.Update(data.force);
 
                         return "1";
                     }
@@ -90,9 +96,10 @@ namespace Chaos.GameLauncherService
 
                 return await Task<string>.Run(() =>
                 {
-                    if (gameManagerDic.ContainsKey(data.gameName))
+                    GameManager gameManager;
+                    if (gameManagerDic.TryGetValue((string)data.gameName, out gameManager))
                     {
-                        gameManagerDic[data.gameName].UpdateHotpatch();
+                        gameManager.UpdateHotpatch();
                         return "1";
                     }
 
@@ -105,9 +112,10 @@ namespace Chaos.GameLauncherService
         public Task<dynamic> PauseUpdate(dynamic data)
         {
 
-                if (gameManagerDic.ContainsKey(data.gameName))
+                GameManager gameManager;
+                if (gameManagerDic.TryGetValue((string)data.gameName, out gameManager))
                 {
-                    gameManagerDic[data.gameName].PauseUpdate(data.isPause);
+                    gameManager.PauseUpdate(data.isPause);
 
                     return Task.FromResult<dynamic>("1");
                 }
@@ -120,9 +128,10 @@ namespace Chaos.GameLauncherService
         public Task<dynamic> CancelUpdate(dynamic data)
         {
 
-                if (gameManagerDic.ContainsKey(data.gameName))
+                GameManager gameManager;
+                if (gameManagerDic.TryGetValue((string)data.gameName, out gameManager))
                 {
-                    gameManagerDic[data.gameName].CancelUpdate();
+                    gameManager.CancelUpdate();
 
                     return Task.FromResult<dynamic>("1");
 
@@ -137,9 +146,10 @@ namespace Chaos.GameLauncherService
 
                 return await Task<string>.Run(() =>
                 {
-                    if (gameManagerDic.ContainsKey(data.gameName))
+                    GameManager gameManager;
+                    if (gameManagerDic.TryGetValue((string)data.gameName, out gameManager))
                     {
-                        gameManagerDic[data.gameName].SetDownloadSpeedLimit(data.speedLimit);
+                        gameManager.SetDownloadSpeedLimit(data.speedLimit);
                         return "1";
                     }
 
@@ -181,9 +191,10 @@ namespace Chaos.GameLauncherService
 
                 return await Task<dynamic>.Run(() =>
                 {
-                    if (gameManagerDic.ContainsKey(data.gameName))
+                    GameManager gameManager;
+                    if (gameManagerDic.TryGetValue((string)data.gameName, out gameManager))
                     {
-                        return gameManagerDic[data.gameName].IsGameExists();
+                        return gameManager.IsGameExists();
                     }
 
                     return "0";
@@ -198,9 +209,10 @@ namespace Chaos.GameLauncherService
 
             return await Task<dynamic>.Run(() =>
             {
-                if (gameManagerDic.ContainsKey(data.gameName))
+                GameManager gameManager;
+                if (gameManagerDic.TryGetValue((string)data.gameName, out gameManager))
                 {
-                    return gameManagerDic[data.gameName].StartGameGuard();
+                    return gameManager.StartGameGuard();
                 }
 
 
@@ -214,11 +226,12 @@ namespace Chaos.GameLauncherService
 
                 return await Task<dynamic>.Run(() =>
                 {
-                    if (gameManagerDic.ContainsKey(data.gameName))
+                    GameManager gameManager;
+                    if (gameManagerDic.TryGetValue((string)data.gameName, out gameManager))
                     {
                         string token = data.token;
 
-                        return gameManagerDic[data.gameName].StartGame(data.language, token);
+                        return gameManager.StartGame(data.language, token);
                     }
 
 
@@ -232,9 +245,10 @@ namespace Chaos.GameLauncherService
         {
             return await Task<dynamic>.Run(() =>
             {
-                if (gameManagerDic.ContainsKey(data.gameName))
+                GameManager gameManager;
+                if (gameManagerDic.TryGetValue((string)data.gameName, out gameManager))
                 {
-                    return gameManagerDic[data.gameName].AfterStartGame();
+                    return gameManager.AfterStartGame();
                 }
 
 
@@ -248,9 +262,10 @@ namespace Chaos.GameLauncherService
 
                 return await Task<dynamic>.Run(() =>
                 {
-                    if (gameManagerDic.ContainsKey(data.gameName))
+                    GameManager gameManager;
+                    if (gameManagerDic.TryGetValue((string)data.gameName, out gameManager))
                     {
-                        return gameManagerDic[data.gameName].GetVersion();
+                        return gameManager.GetVersion();
 
                     }
 
@@ -297,9 +312,10 @@ namespace Chaos.GameLauncherService
 
                     try
                     {
-                        if (gameManagerDic.ContainsKey(data.gameName))
+                        GameManager gameManager;
+                        if (gameManagerDic.TryGetValue((string)data.gameName, out gameManager))
                         {
-                            return gameManagerDic[data.gameName].CloseLauncher();
+                            return gameManager.CloseLauncher();
                         }
 
 

@@ -69,6 +69,7 @@ namespace Chaos.GameLauncherService
             {
                 StreamReader sr = new StreamReader(cfgpath);
                 System.String first_content = sr.ReadLine();
+                sr.Close();
                 if (String.IsNullOrEmpty(first_content))
                 {
                     return;
@@ -372,7 +373,8 @@ namespace Chaos.GameLauncherService
                 if (File.Exists(cfgpath))
                 {
                     StreamReader sr = new StreamReader(cfgpath);
-                    package_name = sr.ReadLine();
+                    package_name = sr.ReadLine() ?? "";
+                    sr.Close();
 
                     Regex reg = new Regex("obt_[A-Za-z0-9+/=]*?_");
 
@@ -421,6 +423,7 @@ namespace Chaos.GameLauncherService
                     FileInfo fres = new FileInfo(logpath);
                     if (fres.Length > 30 * 1024 * 1024) // limit 30M
                     {
+                        while (this.m_logs.TryDequeue(out _)) { } // never written: drop them
                         return;
                     }
                 }

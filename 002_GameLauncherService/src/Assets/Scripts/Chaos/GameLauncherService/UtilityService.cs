@@ -95,10 +95,16 @@ namespace Chaos.GameLauncherService
             try
             {
                 long Capacity = 0;
-                ManagementObjectSearcher Searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMemory");
-                foreach (ManagementObject WniPART in Searcher.Get())
+                using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMemory"))
+                using (ManagementObjectCollection Results = Searcher.Get())
                 {
-                    Capacity += long.Parse(WniPART["Capacity"].ToString());
+                    foreach (ManagementObject WniPART in Results)
+                    {
+                        using (WniPART)
+                        {
+                            Capacity += long.Parse(WniPART["Capacity"].ToString());
+                        }
+                    }
                 }
                 return Capacity;
             }
@@ -116,15 +122,21 @@ namespace Chaos.GameLauncherService
             {
                 bool is_ok = true;
 
-                ManagementObjectSearcher Searcher = new ManagementObjectSearcher("SELECT * FROM Win32_VideoController");
-                foreach (ManagementObject WniPART in Searcher.Get())
+                using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher("SELECT * FROM Win32_VideoController"))
+                using (ManagementObjectCollection Results = Searcher.Get())
                 {
-                    var driverdate = WniPART["DriverDate"].ToString();
-                    driverdate = driverdate.Substring(0, 4) + "/" + driverdate.Substring(4, 2) + "/" + driverdate.Substring(6, 2);
-                    if (DateTime.Parse(driverdate) > DateTime.Parse("2017/6/1"))
+                    foreach (ManagementObject WniPART in Results)
                     {
-                        is_ok = false;
-                        break;
+                        using (WniPART)
+                        {
+                            var driverdate = WniPART["DriverDate"].ToString();
+                            driverdate = driverdate.Substring(0, 4) + "/" + driverdate.Substring(4, 2) + "/" + driverdate.Substring(6, 2);
+                            if (DateTime.Parse(driverdate) > DateTime.Parse("2017/6/1"))
+                            {
+                                is_ok = false;
+                                break;
+                            }
+                        }
                     }
                 }
 
