@@ -5,8 +5,8 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 root=$(cd .. && pwd)
-dll=$root/002_GameLauncherService/bin/Release/net48/GameLauncherService.dll
-[ -f "$dll" ] || dotnet build -c Release "$root/002_GameLauncherService/GameLauncherService.csproj"
+dll=$root/src/GameLauncherService/bin/Release/net48/GameLauncherService.dll
+[ -f "$dll" ] || dotnet build -c Release "$root/src/GameLauncherService/GameLauncherService.csproj"
 gcc -shared -fPIC -o "$root/stubs/kernel32/libkernel32.so" "$root/stubs/kernel32/kernel32.c"
 gcc -shared -fPIC -o "$root/stubs/ngp/libChaosNGPModule.so" "$root/stubs/ngp/ChaosNGPModule.c"
 if [ ! -f node_modules/edge-js/build/Release/MonoEmbedding.exe ]; then
@@ -23,7 +23,7 @@ mkdir -p "$game/data" "$new/files/data" "$new/patch/data"
 # the game folder: version 1.0.0, the shipped update.ini pointed at the local CDN, the stand-ins
 head -c 2000000 /dev/urandom > "$game/data/a.dat"
 echo 1.0.0 > "$game/version.txt"
-sed "s|^cdn=.*|cdn=http://127.0.0.1:$port/|" "$root/002_GameLauncherService/update.ini" > "$game/update.ini"
+sed "s|^cdn=.*|cdn=http://127.0.0.1:$port/|" "$root/src/GameLauncherService/update.ini" > "$game/update.ini"
 cp "$root/stubs/game.sh" "$root/stubs/GameGuard.exe" "$game/"
 
 # the CDN: version 1.0.1, a.dat changed (with its xdelta3 patch from 1.0.0) and b.dat new
