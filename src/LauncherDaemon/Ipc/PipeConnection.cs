@@ -22,8 +22,8 @@ namespace Chaos.LauncherDaemon.Ipc
         private readonly NamedPipeServerStream _pipe;
         private readonly SessionRegistry _registry;
         private readonly IndexWriter _index;
-        private readonly Launcher.LauncherRegistry _launchers;
-        private readonly Launcher.SwitchQueue _switches;
+        private readonly LauncherRegistry _launchers;
+        private readonly SwitchQueue _switches;
         private readonly string _serverVer;
         private readonly SemaphoreSlim _writeLock = new SemaphoreSlim(1, 1);
         private ConnectionRole _role = ConnectionRole.Unknown;
@@ -33,8 +33,8 @@ namespace Chaos.LauncherDaemon.Ipc
             NamedPipeServerStream pipe,
             SessionRegistry registry,
             IndexWriter index,
-            Launcher.LauncherRegistry launchers,
-            Launcher.SwitchQueue switches,
+            LauncherRegistry launchers,
+            SwitchQueue switches,
             string serverVer)
         {
             _pipe = pipe;
@@ -138,21 +138,20 @@ namespace Chaos.LauncherDaemon.Ipc
 
                 if (type == MessageTypes.State || type == MessageTypes.Command || type == MessageTypes.Custom)
                 {
-                    JObject evt = msg;
                     if (type == MessageTypes.Command)
                     {
-                        TryHandleRequestSwitchGame(evt);
+                        TryHandleRequestSwitchGame(msg);
                     }
 
-                    long seq = _registry.AcceptEvent(_session, type, evt, null);
+                    long seq = _registry.AcceptEvent(_session, type, msg, null);
                     var ack = new AckMsg
                     {
                         Type = MessageTypes.Ack,
                         Seq = seq,
                         Ts = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
                         OriginType = type,
-                        OriginName = (string)evt["name"],
-                        OriginTs = (string)evt["ts"],
+                        OriginName = (string)msg["name"],
+                        OriginTs = (string)msg["ts"],
                     };
                     try { await SendJsonAsync(JsonUtil.Serialize(ack), ct).ConfigureAwait(false); }
                     catch { break; } // peer gone
@@ -211,7 +210,7 @@ namespace Chaos.LauncherDaemon.Ipc
         private void TryHandleRequestSwitchGame(JObject msg)
         {
             string cmdName = (string)msg["name"];
-            if (!string.Equals(cmdName, "request_switch_game", StringComparison.Ordinal))
+            if (!string.Equals(cmdName, ReservedCommandNames.RequestSwitchGame, StringComparison.Ordinal))
                 return;
 
             var payload = msg["payload"] as JObject;

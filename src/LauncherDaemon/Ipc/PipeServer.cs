@@ -74,12 +74,12 @@ namespace Chaos.LauncherDaemon.Ipc
                 }
 
                 // Hand off to a background task and loop again.
-                var session = server;
+                var pipe = server;
                 _ = Task.Run(async () =>
                 {
                     try
                     {
-                        await _handler(session, ct).ConfigureAwait(false);
+                        await _handler(pipe, ct).ConfigureAwait(false);
                     }
                     catch (Exception ex)
                     {
@@ -89,10 +89,10 @@ namespace Chaos.LauncherDaemon.Ipc
                     {
                         try
                         {
-                            if (session.IsConnected) session.Disconnect();
+                            if (pipe.IsConnected) pipe.Disconnect();
                         }
                         catch { }
-                        try { session.Dispose(); } catch { }
+                        try { pipe.Dispose(); } catch { }
                     }
                 }, ct);
 

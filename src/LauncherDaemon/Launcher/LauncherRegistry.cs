@@ -49,14 +49,14 @@ namespace Chaos.LauncherDaemon.Launcher
         public void Upsert(string subName, string exe, string[] gameList)
         {
             if (string.IsNullOrWhiteSpace(subName)) return;
-            var existing = new LauncherInfo
+            var info = new LauncherInfo
             {
                 SubName = subName,
                 Exe = exe,
                 GameList = gameList ?? Array.Empty<string>(),
                 LastSeenUtc = DateTime.UtcNow.ToString("o")
             };
-            _bySubName[subName] = existing;
+            _bySubName[subName] = info;
             Save();
         }
 

@@ -80,7 +80,7 @@ namespace Chaos.LauncherDaemon.Launcher
                 }
                 var snap = new SnapshotMsg
                 {
-                    Type = "snapshot",
+                    Type = MessageTypes.Snapshot,
                     Cursor = currentOffset,
                     ActiveSessions = sessions.ToArray()
                 };
@@ -117,11 +117,11 @@ namespace Chaos.LauncherDaemon.Launcher
                 if (ct.IsCancellationRequested) return;
                 var evt = new Newtonsoft.Json.Linq.JObject
                 {
-                    ["type"] = "event",
+                    ["type"] = MessageTypes.Event,
                     ["session_id"] = p.SourceSessionId ?? "",
                     ["seq"] = 0,
                     ["ts"] = p.ReceivedAtUtc.ToString("o"),
-                    ["event_type"] = "command",
+                    ["event_type"] = MessageTypes.Command,
                     ["body"] = p.ToEventBody(),
                     ["cursor"] = cursor,
                     ["pending"] = true
@@ -141,7 +141,7 @@ namespace Chaos.LauncherDaemon.Launcher
                 if ((string)ev["kind"] != "event") continue;
                 var evt = new Newtonsoft.Json.Linq.JObject
                 {
-                    ["type"] = "event",
+                    ["type"] = MessageTypes.Event,
                     ["session_id"] = ev["session_id"],
                     ["seq"] = ev["seq"],
                     ["ts"] = ev["ts"],
@@ -159,7 +159,7 @@ namespace Chaos.LauncherDaemon.Launcher
         {
             var evt = new Newtonsoft.Json.Linq.JObject
             {
-                ["type"] = "event",
+                ["type"] = MessageTypes.Event,
                 ["session_id"] = e.Session.SessionId,
                 ["seq"] = e.Seq,
                 ["ts"] = e.RxUtc.ToString("o"),
@@ -174,7 +174,7 @@ namespace Chaos.LauncherDaemon.Launcher
         {
             var evt = new Newtonsoft.Json.Linq.JObject
             {
-                ["type"] = "event",
+                ["type"] = MessageTypes.Event,
                 ["session_id"] = e.Session.SessionId,
                 ["seq"] = 0,
                 ["ts"] = e.Session.StartedAtUtc.ToString("o"),
@@ -195,7 +195,7 @@ namespace Chaos.LauncherDaemon.Launcher
         {
             var evt = new Newtonsoft.Json.Linq.JObject
             {
-                ["type"] = "event",
+                ["type"] = MessageTypes.Event,
                 ["session_id"] = e.Session.SessionId,
                 ["seq"] = e.Session.LastSeq + 1,
                 ["ts"] = (e.Session.EndedAtUtc ?? DateTime.UtcNow).ToString("o"),

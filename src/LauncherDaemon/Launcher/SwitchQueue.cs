@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Chaos.LauncherDaemon.Logging;
+using Chaos.LauncherDaemon.Protocol;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -24,7 +25,7 @@ namespace Chaos.LauncherDaemon.Launcher
         public JObject ToEventBody()
         {
             var body = new JObject();
-            body["name"] = "request_switch_game";
+            body["name"] = ReservedCommandNames.RequestSwitchGame;
             if (Payload != null) body["payload"] = Payload;
             body["ts"] = ReceivedAtUtc.ToString("o");
             body["pending"] = true;
@@ -57,15 +58,15 @@ namespace Chaos.LauncherDaemon.Launcher
         {
             var matched = new List<SwitchRequest>();
             // 从队列 head 开始遍历，线性扫
-            var tmp = new List<SwitchRequest>();
+            var unmatched = new List<SwitchRequest>();
             while (_queue.TryDequeue(out var r))
             {
                 var subMatch = !string.IsNullOrWhiteSpace(subName) && string.Equals(r.TargetSubName, subName, StringComparison.OrdinalIgnoreCase);
                 var gameMatch = gameList != null && Contains(gameList, r.TargetName);
                 if (subMatch && gameMatch) matched.Add(r);
-                else tmp.Add(r);
+                else unmatched.Add(r);
             }
-            foreach (var t in tmp) _queue.Enqueue(t);
+            foreach (var u in unmatched) _queue.Enqueue(u);
             return matched;
         }
 

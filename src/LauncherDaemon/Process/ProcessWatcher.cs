@@ -49,8 +49,7 @@ namespace Chaos.LauncherDaemon.Process
                 p = System.Diagnostics.Process.GetProcessById(pid);
                 if (p.HasExited)
                 {
-                    var r2 = new WatchResult { Pid = pid, Kind = ExitKind.NotFound, ExitCode = -1, DetectedAtUtc = DateTime.UtcNow };
-                    onExit(r2);
+                    onExit(new WatchResult { Pid = pid, Kind = ExitKind.NotFound, ExitCode = -1, DetectedAtUtc = DateTime.UtcNow });
                     p.Dispose();
                     return null;
                 }

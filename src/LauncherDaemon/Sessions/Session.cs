@@ -138,7 +138,7 @@ namespace Chaos.LauncherDaemon.Sessions
             long seq = s.NextSeq();
 
             // Track current state from state payload (for snapshot).
-            if (eventType == "state" && body != null)
+            if (eventType == MessageTypes.State && body != null)
             {
                 var state = body["state"];
                 if (state != null) s.CurrentState = state.ToString();
