@@ -63,11 +63,11 @@ namespace Chaos.GameLauncherService
                 Assembly assembly = Assembly.GetExecutingAssembly();
                 using (Stream fsFrom = assembly.GetManifestResourceStream("Chaos.GameLauncherService.LSPRepair.bat"))
                 {
-                    Byte[] bts1 = new Byte[fsFrom.Length];
-                    fsFrom.Read(bts1, 0, bts1.Length);
+                    Byte[] bytes = new Byte[fsFrom.Length];
+                    fsFrom.Read(bytes, 0, bytes.Length);
                     using (FileStream fsTo = File.Create(filePath))
                     {
-                        fsTo.Write(bts1, 0, bts1.Length);
+                        fsTo.Write(bytes, 0, bytes.Length);
                         fsTo.Close();
                     }
                     fsFrom.Close();

@@ -40,13 +40,12 @@ namespace Chaos.GameLauncherService
                     {
                         if (gameManagerDic.ContainsKey(gameName))
                         {
-                            GameManager temp;
-                            gameManagerDic.TryRemove(gameName, out temp);
-                            try { temp.CloseLauncher(); } catch { }
+                            GameManager oldGameManager;
+                            gameManagerDic.TryRemove(gameName, out oldGameManager);
+                            try { oldGameManager.CloseLauncher(); } catch { }
                         }
 
-                        var gameManagerTemp = new GameManager(data);
-                        gameManagerDic.TryAdd(gameName, gameManagerTemp);
+                        gameManagerDic.TryAdd(gameName, new GameManager(data));
                     }
 
 

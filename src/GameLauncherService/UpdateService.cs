@@ -43,10 +43,6 @@ namespace Chaos.GameLauncherService
         private long m_patch_deal_size = 0;
         private long m_patch_deal_total_size = 0;
 
-        public UpdateService()
-        {
-        }
-
         public void Load(string gamePath, string exePath)
         {
             m_game_path = gamePath;

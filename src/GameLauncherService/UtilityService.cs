@@ -79,10 +79,10 @@ namespace Chaos.GameLauncherService
 
             // Get the stream containing content returned by the server. 
             // The using block ensures the stream is automatically closed.
-            using (var streamReader = response.GetResponseStream())
+            using (var responseStream = response.GetResponseStream())
             {
                 // Open the stream using a StreamReader for easy access.
-                Console.WriteLine(new System.IO.StreamReader(streamReader).ReadToEnd());
+                Console.WriteLine(new System.IO.StreamReader(responseStream).ReadToEnd());
             }
 
             // Close the response.
@@ -98,11 +98,11 @@ namespace Chaos.GameLauncherService
                 using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMemory"))
                 using (ManagementObjectCollection Results = Searcher.Get())
                 {
-                    foreach (ManagementObject WniPART in Results)
+                    foreach (ManagementObject WmiObject in Results)
                     {
-                        using (WniPART)
+                        using (WmiObject)
                         {
-                            Capacity += long.Parse(WniPART["Capacity"].ToString());
+                            Capacity += long.Parse(WmiObject["Capacity"].ToString());
                         }
                     }
                 }
@@ -125,11 +125,11 @@ namespace Chaos.GameLauncherService
                 using (ManagementObjectSearcher Searcher = new ManagementObjectSearcher("SELECT * FROM Win32_VideoController"))
                 using (ManagementObjectCollection Results = Searcher.Get())
                 {
-                    foreach (ManagementObject WniPART in Results)
+                    foreach (ManagementObject WmiObject in Results)
                     {
-                        using (WniPART)
+                        using (WmiObject)
                         {
-                            var driverdate = WniPART["DriverDate"].ToString();
+                            var driverdate = WmiObject["DriverDate"].ToString();
                             driverdate = driverdate.Substring(0, 4) + "/" + driverdate.Substring(4, 2) + "/" + driverdate.Substring(6, 2);
                             if (DateTime.Parse(driverdate) > DateTime.Parse("2017/6/1"))
                             {

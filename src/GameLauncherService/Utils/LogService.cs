@@ -142,13 +142,13 @@ namespace Chaos.GameLauncherService
                 logpath = ".\\" + logpath;
             }
 
-            using (FileStream sw1 = File.Open(logpath, FileMode.OpenOrCreate))
+            using (FileStream file_stream = File.Open(logpath, FileMode.OpenOrCreate))
             {
-                StreamWriter sw2 = new StreamWriter(sw1);
-                sw1.SetLength(0);
-                sw2.WriteLine(ex.ToString() + "\r\n\r\n");
-                sw2.Flush();
-                sw1.Close();
+                StreamWriter sw = new StreamWriter(file_stream);
+                file_stream.SetLength(0);
+                sw.WriteLine(ex.ToString() + "\r\n\r\n");
+                sw.Flush();
+                file_stream.Close();
             }
         }
 
@@ -319,7 +319,7 @@ namespace Chaos.GameLauncherService
                 _builder.Append("\"project_id\": \"" + m_project_id + "\"");
                 _builder.Append(", \"event_name\": \"dev_update_game_info_by_part\"");
                 _builder.Append(", \"properties\": { \"download_size\":\"" + m_download_size.ToString("0.00") 
-                                                                          + "\", \"download_phase_speed\":\"" + ((double)m_download_phase_size / update_phase_span.TotalSeconds).ToString() + "\", \"download_phase_time\":\"" + update_phase_span.TotalSeconds.ToString() 
+                                                                          + "\", \"download_phase_speed\":\"" + (m_download_phase_size / update_phase_span.TotalSeconds).ToString() + "\", \"download_phase_time\":\"" + update_phase_span.TotalSeconds.ToString() 
                                                                           + "\", \"download_sdk\":\"" + m_download_sdk_type 
                                                                           + "\", \"update_type\": \"" + m_update_type 
                                                                           + "\", \"current_version\": \"" + m_current_version + "\", \"target_version\": \"" + m_target_version 
@@ -420,8 +420,8 @@ namespace Chaos.GameLauncherService
                 string logpath = Path.Combine(_gamePath, "game_launcher_log.other");
                 if (File.Exists(logpath))
                 {
-                    FileInfo fres = new FileInfo(logpath);
-                    if (fres.Length > 30 * 1024 * 1024) // limit 30M
+                    FileInfo file_info = new FileInfo(logpath);
+                    if (file_info.Length > 30 * 1024 * 1024) // limit 30M
                     {
                         while (this.m_logs.TryDequeue(out _)) { } // never written: drop them
                         return;
